@@ -145,7 +145,11 @@ public sealed class World
     public static void ResetAll()
     {
         foreach (var w in All)
-            foreach (var go in w.objects.ToArray()) go.destroyed = true;
+            foreach (var go in w.objects.ToArray())
+            {
+                go.destroyed = true;
+                foreach (var c in go.components) c.destroyed = true;
+            }
         All.Clear();
         main = null;
         current = null;
@@ -221,7 +225,7 @@ static class GameObjectCloner
         for (var k = t; k != null && k != typeof(Object); k = k.BaseType)
             foreach (var fi in k.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
-                if (fi.IsInitOnly || fi.IsNotSerialized || typeof(Delegate).IsAssignableFrom(fi.FieldType)) continue;
+                if (fi.IsInitOnly || fi.IsDefined(typeof(NonSerializedAttribute)) || typeof(Delegate).IsAssignableFrom(fi.FieldType)) continue;
                 if (fi.IsPublic || fi.IsDefined(typeof(SerializeField), true)) list.Add(fi);
             }
         return fieldCache[t] = list.ToArray();

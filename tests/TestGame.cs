@@ -1,0 +1,58 @@
+// Starts the plug-in and a round in a game folder the way the example does, one game at a time.
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PolaroidCompany.Tests;
+
+internal sealed class TestGame
+{
+    public readonly string Folder;
+    public readonly StringWriter Log = new();
+
+    /// <summary>Loads the plug-in into a fresh engine; the same folder again is a restart of the game.</summary>
+    public TestGame(string folder = null, string pluginDir = null, string config = null)
+    {
+        Folder = folder ?? Path.Combine(Path.GetTempPath(), "polaroid-test-" + Guid.NewGuid().ToString("N"));
+        Engine.Reset();
+        new Harmony(Plugin.GUID).UnpatchAll(Plugin.GUID);
+        // A new process would start with the store's caches empty.
+        foreach (var f in typeof(PhotoStore).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+            if (f.FieldType == typeof(bool)) f.SetValue(null, false);
+            else if (f.FieldType == typeof(string)) f.SetValue(null, null);
+            else (f.GetValue(null) as System.Collections.IDictionary)?.Clear();
+        Console.SetOut(Log);
+        Paths.ConfigPath = Path.Combine(Folder, "BepInEx", "config");
+        Application.persistentDataPath = Path.Combine(Folder, "data");
+        if (config != null)
+        {
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(ConfigFile, config);
+        }
+        var go = new GameObject("BepInEx_Manager");
+        go.SetActive(false);
+        var plugin = go.AddComponent<Plugin>();
+        if (pluginDir != null) typeof(PluginInfo).GetProperty("Location").SetValue(plugin.Info, Path.Combine(pluginDir, "PolaroidCompany.dll"));
+        go.SetActive(true);
+        GameHost.StartHost(Folder);
+    }
+
+    public string ConfigFile => Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg");
+
+    /// <summary>Buys the camera at the terminal and takes it in hand.</summary>
+    public PolaroidCameraItem HoldCamera()
+    {
+        GameHost.Terminal("buy polaroid");
+        GameHost.Terminal("confirm");
+        GameHost.Frames(2);
+        GameHost.Grab("");
+        GameHost.Frames(2);
+        return GameHost.Play(p => p.currentlyHeldObjectServer as PolaroidCameraItem);
+    }
+}
