@@ -76,7 +76,6 @@ namespace PolaroidCompany
             ["pe_list"] = new[] { "값 기록 (로그)", "List to log", "输出到日志", "ログに書き出す" },
             ["pe_vf_shown"] = new[] { "뷰파인더: 보임", "Viewfinder: shown", "取景器：显示", "ファインダー：表示" },
             ["pe_vf_hidden"] = new[] { "뷰파인더: 숨김", "Viewfinder: hidden", "取景器：隐藏", "ファインダー：非表示" },
-            ["pe_close"] = new[] { "닫기 (저장)", "Close (save)", "关闭（保存）", "閉じる（保存）" },
         };
 
         public static string Get(string key)

@@ -120,7 +120,7 @@ namespace PolaroidCompany
             float scroll = mouse.scroll.ReadValue().y;
             // One wheel step per frame moves the picked axis by one step, whatever the wheel's
             // scale.
-            if (open && Mathf.Abs(scroll) > 0.01f) { Change(axis, scroll > 0 ? 1 : -1); Refresh(); }
+            if (Mathf.Abs(scroll) > 0.01f) { Change(axis, scroll > 0 ? 1 : -1); Refresh(); }
         }
 
         float Step()
@@ -271,7 +271,6 @@ namespace PolaroidCompany
             Button(panel, Lang.Get("pe_reset"), new Vector2(-132, -410), new Vector2(256, 44), ResetPose);
             Button(panel, Lang.Get("pe_list"), new Vector2(132, -410), new Vector2(256, 44), ListAll);
             vfText = Button(panel, "", new Vector2(-132, -464), new Vector2(256, 44), ToggleViewfinder, () => HideViewfinder).text;
-            Button(panel, Lang.Get("pe_close"), new Vector2(132, -464), new Vector2(256, 44), Close, () => true);
 
             canvasGo.SetActive(false);
         }

@@ -24,9 +24,8 @@ public class LoadTests
         Assert.Contains("폴라로이드 카메라", store);
         Assert.Contains("$250", store);
         Assert.Contains(StartOfRound.Instance.allItemsList.itemsList, i => i == Plugin.PhotoItemProps);
-        Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.Name == "ResetShip");
-        Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.Name == "ParsePlayerSentence");
-        Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.Name == "ScrollMouse_performed");
+        var patched = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.GUID)).Select(m => m.Name);
+        Assert.Equal(new[] { "ParsePlayerSentence", "ResetShip", "ScrollMouse_performed", "Start" }, patched.OrderBy(n => n));
     }
 
     [Fact]
@@ -36,7 +35,7 @@ public class LoadTests
         Assert.Contains("polaroid_camera.glb", game.Log.ToString());
         Assert.Null(Plugin.CameraItem);
         Assert.DoesNotContain(StartOfRound.Instance.allItemsList.itemsList, i => i.name.StartsWith("Polaroid"));
-        Assert.Empty(Harmony.GetAllPatchedMethods());
+        Assert.False(Harmony.HasAnyPatches(Plugin.GUID));
     }
 
     [Fact]

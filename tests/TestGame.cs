@@ -22,7 +22,9 @@ internal sealed class TestGame
         Folder = folder ?? Path.Combine(Path.GetTempPath(), "polaroid-test-" + Guid.NewGuid().ToString("N"));
         Engine.Reset();
         new Harmony(Plugin.GUID).UnpatchAll(Plugin.GUID);
-        // A new process would start with the store's caches empty.
+        // A new process would start with the plug-in's statics empty and the store's caches cleared.
+        foreach (var f in typeof(Plugin).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
+            if (!f.IsLiteral) f.SetValue(null, null);
         foreach (var f in typeof(PhotoStore).GetFields(BindingFlags.NonPublic | BindingFlags.Static))
             if (f.FieldType == typeof(bool)) f.SetValue(null, false);
             else if (f.FieldType == typeof(string)) f.SetValue(null, null);

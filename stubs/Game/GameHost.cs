@@ -179,11 +179,13 @@ public static class GameHost
         using (World.Main.Enter()) GameNetworkManager.Instance.SaveGame();
     }
 
-    /// <summary>The crew is fired: the ship is reset on every peer.</summary>
+    /// <summary>The crew is fired: the ship is reset on every peer, its items gone by the end of that frame.</summary>
     public static void Fired()
     {
         foreach (var w in World.All.ToArray())
             using (w.Enter()) StartOfRound.Instance.ResetShip();
+        // Destroy waits for the frame's end; a save right after must not find the ship's items still there.
+        Engine.Frame();
     }
 
     public static List<string> Screen()
@@ -240,10 +242,25 @@ public static class GameHost
                     lines.Add("  item " + Describe(item) + " at " + item.transform.position
                         + (item.playerHeldBy != null ? " held by player " + item.playerHeldBy.playerClientId + (item.isPocketed ? " (pocketed)" : "") : "")
                         + " parent " + (parent != null ? parent.name : "-") + (sor.IsInShip(item) ? " in ship" : "")
-                        + (!item.isHeld && !item.reachedFloorTarget ? " falling" : ""));
+                        + (!item.isHeld && !item.reachedFloorTarget ? " falling" : "") + Shows(item));
                 }
             }
         return lines;
+    }
+
+    // The textures an item's renderers show, each by its size and a checksum of its pixels: the same image on two
+    // peers gives the same line, and one still changing (a photo developing) gives another line each time.
+    static string Shows(GrabbableObject item)
+    {
+        var shown = new List<string>();
+        foreach (var r in item.GetComponentsInChildren<MeshRenderer>())
+        {
+            if (r.sharedMaterial == null || r.sharedMaterial.mainTexture is not Texture2D tex) continue;
+            uint h = 2166136261;
+            foreach (var c in tex.GetPixels32()) h = (h ^ (uint)(c.r | c.g << 8 | c.b << 16 | c.a << 24)) * 16777619;
+            shown.Add(tex.width + "x" + tex.height + " " + h.ToString("x8"));
+        }
+        return shown.Count > 0 ? " shows " + string.Join(", ", shown) : "";
     }
 
     static string Describe(GrabbableObject item) =>
