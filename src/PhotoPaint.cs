@@ -733,7 +733,7 @@ namespace PolaroidCompany
             Label(rt, text, Vector2.zero, 21, Color.white, size.x);
             buttons.Add((rt, act, img, sel));
         }
-        static RectTransform Rect(string name, Transform parent, Vector2 pos, Vector2 size)
+        internal static RectTransform Rect(string name, Transform parent, Vector2 pos, Vector2 size)
         {
             var rt = new GameObject(name, typeof(RectTransform)).transform as RectTransform;
             rt.SetParent(parent, false);
@@ -743,7 +743,7 @@ namespace PolaroidCompany
             rt.sizeDelta = size;
             return rt;
         }
-        static Image Img(RectTransform rt, Color c)
+        internal static Image Img(RectTransform rt, Color c)
         {
             var i = rt.gameObject.AddComponent<Image>();
             i.color = c;
@@ -755,7 +755,7 @@ namespace PolaroidCompany
             var hud = HUDManager.Instance;
             if (hud != null && hud.chatText != null) t.font = hud.chatText.font;
         }
-        static void Label(RectTransform parent, string s, Vector2 pos, float size, Color col, float width)
+        internal static TextMeshProUGUI Label(RectTransform parent, string s, Vector2 pos, float size, Color col, float width)
         {
             var rt = Rect("Text", parent, pos, new Vector2(width, size * 1.6f));
             var t = rt.gameObject.AddComponent<TextMeshProUGUI>();
@@ -765,6 +765,7 @@ namespace PolaroidCompany
             t.color = col;
             t.raycastTarget = false;
             t.text = s;
+            return t;
         }
     }
 }

@@ -235,10 +235,10 @@ namespace PolaroidCompany
             scaler.matchWidthOrHeight = 1f;
 
             // 가운데의 카메라가 보이게 패널은 왼쪽에 둔다
-            var panel = Rect("Panel", canvasGo.transform, new Vector2(-640, 0), new Vector2(560, 1020));
-            Img(panel, new Color(0.1f, 0.095f, 0.12f, 0.9f));
-            Label(panel, Lang.Get("pe_title"), new Vector2(0, 470), 30, Color.white, 520);
-            Label(panel, Lang.Get("pe_hint"), new Vector2(0, 436), 16, new Color(1, 1, 1, 0.55f), 520);
+            var panel = PhotoPaint.Rect("Panel", canvasGo.transform, new Vector2(-640, 0), new Vector2(560, 1020));
+            PhotoPaint.Img(panel, new Color(0.1f, 0.095f, 0.12f, 0.9f));
+            PhotoPaint.Label(panel, Lang.Get("pe_title"), new Vector2(0, 470), 30, Color.white, 520);
+            PhotoPaint.Label(panel, Lang.Get("pe_hint"), new Vector2(0, 436), 16, new Color(1, 1, 1, 0.55f), 520);
 
             for (int i = 0; i < Pose.All.Length; i++)
             {
@@ -257,12 +257,12 @@ namespace PolaroidCompany
                 if (i >= Pose.VecNames.Length && i < SizeRow) floatRows.Add(rt);
             }
 
-            nameText = Label(panel, "", new Vector2(0, -200), 20, Accent, 520);
+            nameText = PhotoPaint.Label(panel, "", new Vector2(0, -200), 20, Accent, 520);
             for (int i = 0; i < 3; i++)
             {
                 int ax = i;
                 float y = -248 - i * 50;
-                axisRows[i] = Rect("Axis", panel, new Vector2(0, y), new Vector2(520, 44));
+                axisRows[i] = PhotoPaint.Rect("Axis", panel, new Vector2(0, y), new Vector2(520, 44));
                 Button(axisRows[i], "-", new Vector2(-200, 0), new Vector2(100, 44), () => Change(ax, -1));
                 axisText[i] = Button(axisRows[i], "", Vector2.zero, new Vector2(280, 44), () => axis = ax, () => axis == ax).text;
                 Button(axisRows[i], "+", new Vector2(200, 0), new Vector2(100, 44), () => Change(ax, 1));
@@ -277,41 +277,11 @@ namespace PolaroidCompany
 
         (RectTransform rt, TextMeshProUGUI text) Button(RectTransform parent, string text, Vector2 pos, Vector2 size, Action act, Func<bool> sel = null, float fontSize = 21)
         {
-            var rt = Rect("Btn", parent, pos, size);
-            var img = Img(rt, BtnBg);
-            var t = Label(rt, text, Vector2.zero, fontSize, Color.white, size.x);
+            var rt = PhotoPaint.Rect("Btn", parent, pos, size);
+            var img = PhotoPaint.Img(rt, BtnBg);
+            var t = PhotoPaint.Label(rt, text, Vector2.zero, fontSize, Color.white, size.x);
             buttons.Add((rt, act, img, sel));
             return (rt, t);
-        }
-        static RectTransform Rect(string name, Transform parent, Vector2 pos, Vector2 size)
-        {
-            var rt = new GameObject(name, typeof(RectTransform)).transform as RectTransform;
-            rt.SetParent(parent, false);
-            rt.pivot = new Vector2(0.5f, 0.5f);
-            rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
-            rt.anchoredPosition = pos;
-            rt.sizeDelta = size;
-            return rt;
-        }
-        static Image Img(RectTransform rt, Color c)
-        {
-            var i = rt.gameObject.AddComponent<Image>();
-            i.color = c;
-            i.raycastTarget = false;
-            return i;
-        }
-        static TextMeshProUGUI Label(RectTransform parent, string s, Vector2 pos, float size, Color col, float width)
-        {
-            var rt = Rect("Text", parent, pos, new Vector2(width, size * 1.6f));
-            var t = rt.gameObject.AddComponent<TextMeshProUGUI>();
-            var hud = HUDManager.Instance;
-            if (hud != null && hud.chatText != null) t.font = hud.chatText.font;
-            t.fontSize = size;
-            t.alignment = TextAlignmentOptions.Center;
-            t.color = col;
-            t.raycastTarget = false;
-            t.text = s;
-            return t;
         }
     }
 }
