@@ -73,10 +73,10 @@ namespace PolaroidCompany {
 
             // 어두운 테두리: 창 밖 네 변 (화면 비율이 달라도 가장자리까지 덮도록 늘인다)
             var dark = new Color(0f, 0f, 0f, 0.82f);
-            Img(Stretch("Left", new Vector2(0f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(-Half, 0f)), dark);
-            Img(Stretch("Right", new Vector2(0.5f, 0f), new Vector2(1f, 1f), new Vector2(Half, 0f), Vector2.zero), dark);
-            Img(Stretch("Top", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f), new Vector2(-Half, Half), new Vector2(Half, 0f)), dark);
-            Img(Stretch("Bottom", new Vector2(0.5f, 0f), new Vector2(0.5f, 0.5f), new Vector2(-Half, 0f), new Vector2(Half, -Half)), dark);
+            PhotoPaint.Img(Stretch("Left", new Vector2(0f, 0f), new Vector2(0.5f, 1f), Vector2.zero, new Vector2(-Half, 0f)), dark);
+            PhotoPaint.Img(Stretch("Right", new Vector2(0.5f, 0f), new Vector2(1f, 1f), new Vector2(Half, 0f), Vector2.zero), dark);
+            PhotoPaint.Img(Stretch("Top", new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f), new Vector2(-Half, Half), new Vector2(Half, 0f)), dark);
+            PhotoPaint.Img(Stretch("Bottom", new Vector2(0.5f, 0f), new Vector2(0.5f, 0.5f), new Vector2(-Half, 0f), new Vector2(Half, -Half)), dark);
 
             // 모서리 표시와 가운데 십자
             var mark = new Color(1f, 1f, 1f, 0.8f);
@@ -84,21 +84,19 @@ namespace PolaroidCompany {
             for (int sx = -1; sx <= 1; sx += 2)
                 for (int sy = -1; sy <= 1; sy += 2) {
                     // Each corner is an L: one bar along x and one along y, meeting at the corner.
-                    Img(Rect("Corner", transform, new Vector2(sx * (c - len / 2f), sy * c), new Vector2(len, th)), mark);
-                    Img(Rect("Corner", transform, new Vector2(sx * c, sy * (c - len / 2f)), new Vector2(th, len)), mark);
+                    PhotoPaint.Img(PhotoPaint.Rect("Corner", transform, new Vector2(sx * (c - len / 2f), sy * c), new Vector2(len, th)), mark);
+                    PhotoPaint.Img(PhotoPaint.Rect("Corner", transform, new Vector2(sx * c, sy * (c - len / 2f)), new Vector2(th, len)), mark);
                 }
-            Img(Rect("CrossH", transform, Vector2.zero, new Vector2(36f, 2f)), mark);
-            Img(Rect("CrossV", transform, Vector2.zero, new Vector2(2f, 36f)), mark);
+            PhotoPaint.Img(PhotoPaint.Rect("CrossH", transform, Vector2.zero, new Vector2(36f, 2f)), mark);
+            PhotoPaint.Img(PhotoPaint.Rect("CrossV", transform, Vector2.zero, new Vector2(2f, 36f)), mark);
 
-            zoom = Text("Zoom", new Vector2(c - 90f, c - 40f), new Vector2(200f, 50f), 30f, mark);
-            zoom.text = Lang.Get("vf_zoom", "1.0");
-            var hint = Text("Hint", new Vector2(0f, -c + 10f), new Vector2(900f, 40f), 22f, new Color(1f, 1f, 1f, 0.7f));
-            hint.text = Lang.Get("vf_hint");
+            var root = (RectTransform)transform;
+            zoom = PhotoPaint.Label(root, Lang.Get("vf_zoom", "1.0"), new Vector2(c - 90f, c - 40f), 30f, mark, 200f);
+            PhotoPaint.Label(root, Lang.Get("vf_hint"), new Vector2(0f, -c + 10f), 22f, new Color(1f, 1f, 1f, 0.7f), 900f);
 
             // The flash sits on top of everything and starts clear.
             var frt = Stretch("Flash", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
-            Img(frt, new Color(1f, 1f, 1f, 0f));
-            flash = frt.GetComponent<Image>();
+            flash = PhotoPaint.Img(frt, new Color(1f, 1f, 1f, 0f));
         }
 
         void Update() {
@@ -108,41 +106,12 @@ namespace PolaroidCompany {
         }
 
         RectTransform Stretch(string name, Vector2 min, Vector2 max, Vector2 offMin, Vector2 offMax) {
-            var rt = Rect(name, transform, Vector2.zero, Vector2.zero);
+            var rt = PhotoPaint.Rect(name, transform, Vector2.zero, Vector2.zero);
             rt.anchorMin = min;
             rt.anchorMax = max;
             rt.offsetMin = offMin;
             rt.offsetMax = offMax;
             return rt;
-        }
-
-        TextMeshProUGUI Text(string name, Vector2 pos, Vector2 size, float fontSize, Color color) {
-            var t = Rect(name, transform, pos, size).gameObject.AddComponent<TextMeshProUGUI>();
-            var hud = HUDManager.Instance;
-            // Uses the game's chat font when the HUD exists; otherwise the TextMeshPro default
-            // stays.
-            if (hud != null && hud.chatText != null) t.font = hud.chatText.font;
-            t.fontSize = fontSize;
-            t.alignment = TextAlignmentOptions.Center;
-            t.color = color;
-            t.raycastTarget = false;
-            return t;
-        }
-
-        static RectTransform Rect(string name, Transform parent, Vector2 pos, Vector2 size) {
-            var go = new GameObject(name, typeof(RectTransform));
-            var rt = (RectTransform)go.transform;
-            rt.SetParent(parent, false);
-            rt.pivot = rt.anchorMax = rt.anchorMin = new Vector2(0.5f, 0.5f);
-            rt.anchoredPosition = pos;
-            rt.sizeDelta = size;
-            return rt;
-        }
-
-        static void Img(RectTransform rt, Color c) {
-            var i = rt.gameObject.AddComponent<Image>();
-            i.color = c;
-            i.raycastTarget = false;
         }
     }
 }

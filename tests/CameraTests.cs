@@ -52,17 +52,17 @@ public class CameraTests
         float e = new Vector2(toMid.x, toMid.z).magnitude / new Vector2(toEye.x, toEye.z).magnitude;
         Assert.InRange(e, 0.2f, 0.3f);
         Assert.Equal(Cfg.ArcHeight.Value * Mathf.Sin(e * Mathf.PI), toMid.y - e * toEye.y, 3);
-        Assert.Contains("Text Zoom \"x1.2\"", Screen);
+        Assert.Contains("Text Text \"x1.2\"", Screen);
         Assert.Equal(Cfg.ZoomFov.Value, Fov);
         Assert.DoesNotContain(cam.GetComponentsInChildren<Renderer>(true), r => r.enabled);
         Assert.False(GameHost.Play(p => p.thisPlayerModelArms.enabled));
 
         for (int i = 0; i < 12; i++) GameHost.Mouse(m => m.AddScroll(1));
         Assert.Equal(Cfg.ZoomMin.Value, Fov);
-        Assert.Contains("Text Zoom \"x3.7\"", Screen);
+        Assert.Contains("Text Text \"x3.7\"", Screen);
         for (int i = 0; i < 15; i++) GameHost.Mouse(m => m.AddScroll(-1));
         Assert.Equal(Cfg.ZoomMax.Value, Fov);
-        Assert.Contains("Text Zoom \"x0.9\"", Screen);
+        Assert.Contains("Text Text \"x0.9\"", Screen);
         Assert.Equal(0, GameHost.Play(p => p.currentItemSlot));
 
         GameHost.Click(1);
