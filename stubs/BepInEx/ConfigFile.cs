@@ -22,9 +22,7 @@ public class ConfigDefinition : IEquatable<ConfigDefinition>
     }
 
     public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
-    public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
     public override int GetHashCode() => HashCode.Combine(Section, Key);
-    public override string ToString() => Section + "." + Key;
 }
 
 public abstract class ConfigEntryBase

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Temp, TempJob, Persistent, None }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
@@ -27,8 +27,6 @@ namespace Unity.Netcode
             buffer = new byte[size];
             this.maxSize = Math.Max(size, maxSize);
         }
-
-        public int Length => position;
 
         public byte[] ToArray() => buffer.AsSpan(0, position).ToArray();
 

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Unity.Netcode;
 
-public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+public enum NetworkDelivery { ReliableSequenced, ReliableFragmentedSequenced }
 
 public readonly struct NetworkTime
 {

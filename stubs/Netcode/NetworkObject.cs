@@ -58,6 +58,4 @@ public abstract class NetworkBehaviour : MonoBehaviour
 {
     public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
     public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
-    public NetworkManager NetworkManager => World.Get<NetworkManager>();
-    public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
 }

@@ -11,7 +11,6 @@ public class Component : Object
     internal GameObject m_GameObject;
     public GameObject gameObject => m_GameObject;
     public Transform transform => m_GameObject.transform;
-    public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
     internal override string GetName() => m_GameObject != null ? m_GameObject.name : base.GetName();
     internal override void SetName(string v) { if (m_GameObject != null) m_GameObject.name = v; else base.SetName(v); }
 
@@ -19,15 +18,12 @@ public class Component : Object
     protected internal virtual void OnComponentAdded() { }
 
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
     public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
     public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
     public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
-    public bool CompareTag(string t) => m_GameObject.CompareTag(t);
 }
 
 public class Behaviour : Component
@@ -49,11 +45,6 @@ public class Behaviour : Component
 
 public class YieldInstruction { }
 public sealed class WaitForEndOfFrame : YieldInstruction { }
-public sealed class WaitForSeconds : YieldInstruction
-{
-    internal readonly float seconds;
-    public WaitForSeconds(float seconds) { this.seconds = seconds; }
-}
 
 public sealed class Coroutine : YieldInstruction
 {
@@ -61,7 +52,6 @@ public sealed class Coroutine : YieldInstruction
     internal MonoBehaviour owner;
     internal bool done, endOfFrame;
     internal Coroutine waitFor;
-    internal float waitUntil;
     internal int steppedFrame = -1;
 
     /// <summary>Runs the routine up to its next yield.</summary>
@@ -85,7 +75,6 @@ public sealed class Coroutine : YieldInstruction
                 case IEnumerator inner: stack.Push(inner); continue;
                 case Coroutine other: waitFor = other; return;
                 case WaitForEndOfFrame: endOfFrame = true; return;
-                case WaitForSeconds w: waitUntil = Time.time + w.seconds; return;
                 default: return;
             }
         }
@@ -114,8 +103,6 @@ public class MonoBehaviour : Behaviour
         c.Step();
         return c;
     }
-
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
 
     public void StopAllCoroutines()
     {

@@ -57,7 +57,6 @@ public static class Engine
         {
             if (!Alive(c) || c.endOfFrame || c.steppedFrame == Time.frameCount) continue;
             if (c.waitFor != null && !c.waitFor.done) continue;
-            if (Time.time < c.waitUntil) continue;
             c.waitFor = null;
             c.Step();
         }
@@ -157,16 +156,13 @@ public static class Time
     public static float time { get; private set; }
     public static float deltaTime { get; private set; }
     public static float unscaledTime => time;
-    public static float unscaledDeltaTime => deltaTime;
-    public static float realtimeSinceStartup => time;
-    public static float timeScale = 1f;
     public static int frameCount { get; private set; }
 
     internal static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
     internal static void Reset() { time = 0; deltaTime = 0; frameCount = 0; }
 }
 
-public enum CursorLockMode { None, Locked, Confined }
+public enum CursorLockMode { None, Locked }
 
 public static class Cursor
 {
@@ -194,6 +190,5 @@ public class ScriptableObject : Object
 public static class Debug
 {
     public static void Log(object m) => Console.WriteLine("[Info   :   Unity] " + m);
-    public static void LogWarning(object m) => Console.WriteLine("[Warning:   Unity] " + m);
     public static void LogError(object m) => Console.WriteLine("[Error  :   Unity] " + m);
 }

@@ -14,7 +14,6 @@ public sealed class GameObject : Object
     public int layer;
     public string tag = "Untagged";
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, typeof(Transform), false) { }
     public GameObject(string name, params Type[] types) : this(name, FindTransformType(types), false)
     {
@@ -36,7 +35,6 @@ public sealed class GameObject : Object
         return typeof(Transform);
     }
 
-    public GameObject gameObject => this;
     public Transform transform => (Transform)components[0];
     public bool activeSelf => activeSelfField;
     public bool activeInHierarchy
@@ -121,7 +119,6 @@ public sealed class GameObject : Object
         foreach (var c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
         return null;
     }
-    public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
     public T[] GetComponents<T>()
     {
         var r = new List<T>();
@@ -156,5 +153,4 @@ public sealed class GameObject : Object
         }
         return default;
     }
-    public bool CompareTag(string t) => tag == t;
 }

@@ -9,7 +9,7 @@ using System.Reflection;
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { HideAndDontSave = 61 }
 
 [AttributeUsage(AttributeTargets.Field)]
 public sealed class SerializeField : Attribute { }
@@ -30,7 +30,6 @@ public class Object
     internal virtual string GetName() => m_Name;
     internal virtual void SetName(string v) => m_Name = v ?? "";
 
-    public int GetInstanceID() => id;
     public override int GetHashCode() => id;
     public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
     public override string ToString() => name + " (" + GetType().Name + ")";
@@ -42,7 +41,6 @@ public class Object
         return ReferenceEquals(a, b);
     }
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
 
     /// <summary>A copy of an asset (mesh, material, texture...). Deep copies override this.</summary>
     protected internal virtual Object CloneAsset()
@@ -54,7 +52,6 @@ public class Object
 
     public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, (position, rotation));
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, (position, rotation));
 

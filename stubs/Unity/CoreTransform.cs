@@ -16,7 +16,7 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
     public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
     public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
+    public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; }
 
     public Vector3 position
     {
@@ -28,29 +28,22 @@ public class Transform : Component, IEnumerable
         get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
         set => m_LocalRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles { get => rotation.eulerAngles; }
     // Scale is taken axis by axis (no skew), which is exact for the uniform scales used here.
     public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 forward { get => rotation * Vector3.forward; }
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
     public Vector3 InverseTransformPoint(Vector3 p) => Vector3.Scale(Inv(lossyScale), Quaternion.Inverse(rotation) * (p - position));
     public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
 
     static Vector3 Inv(Vector3 s) => new Vector3(s.x == 0 ? 0 : 1 / s.x, s.y == 0 ? 0 : 1 / s.y, s.z == 0 ? 0 : 1 / s.z);
 
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
-    public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { m_LocalPosition = p; m_LocalRotation = r; }
-    public void Rotate(Vector3 euler) => m_LocalRotation = m_LocalRotation * Quaternion.Euler(euler);
-    public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
 
-    public Transform parent { get => m_Parent; set => SetParent(value, true); }
-    public void SetParent(Transform p) => SetParent(p, true);
+    public Transform parent { get => m_Parent; }
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (p == m_Parent) return;
@@ -69,11 +62,7 @@ public class Transform : Component, IEnumerable
         if (!wasActive && gameObject.activeInHierarchy) gameObject.Activate();
     }
 
-    public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
-    public int childCount => children.Count;
-    public Transform GetChild(int i) => children[i];
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-    public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.m_Parent) if (t == p) return true; return false; }
 
     /// <summary>Direct children by name; "a/b" walks a path.</summary>
     public Transform Find(string n)
@@ -89,7 +78,6 @@ public class Transform : Component, IEnumerable
         return t;
     }
 
-    public int GetSiblingIndex() => m_Parent == null ? 0 : m_Parent.children.IndexOf(this);
     public void SetSiblingIndex(int i)
     {
         if (m_Parent == null) return;
@@ -97,5 +85,4 @@ public class Transform : Component, IEnumerable
         m_Parent.children.Insert(Mathf.Clamp(i, 0, m_Parent.children.Count), this);
     }
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
 }

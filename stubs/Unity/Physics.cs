@@ -2,14 +2,12 @@
 // colliders with their world bounds, and Physics.Raycast against them as oriented boxes.
 namespace UnityEngine;
 
-public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
 public class Collider : Component
 {
     public bool enabled = true;
     public bool isTrigger;
-
-    public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
     /// <summary>Where a ray enters this collider (world distance and normal); a ray that starts inside does not hit it, as in Unity.</summary>
     internal virtual bool Intersect(Ray ray, out float distance, out Vector3 normal)
@@ -26,7 +24,7 @@ public class BoxCollider : Collider
     public Vector3 size = Vector3.one;
 
     /// <summary>The world box around the eight transformed corners.</summary>
-    public override Bounds bounds
+    public Bounds bounds
     {
         get
         {

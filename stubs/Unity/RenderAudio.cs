@@ -4,14 +4,13 @@ using System;
 
 namespace UnityEngine;
 
-public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+public enum AudioRolloffMode { Linear }
 
 public class AudioSource : Behaviour
 {
     public bool playOnAwake = true;
-    public float volume = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f;
+    public float spatialBlend, minDistance = 1f, maxDistance = 500f;
     public AudioRolloffMode rolloffMode;
-    public AudioClip clip;
     /// <summary>The clip that played last (not copied by Instantiate).</summary>
     [NonSerialized] public AudioClip lastPlayed;
 
@@ -30,7 +29,6 @@ public sealed class AudioClip : Object
     public int samples { get; private set; }
     public int channels { get; private set; }
     public int frequency { get; private set; }
-    public float length => samples / (float)frequency;
 
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
         new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
@@ -40,12 +38,6 @@ public sealed class AudioClip : Object
     {
         int at = offsetSamples * channels;
         Array.Copy(data, 0, this.data, at, Math.Max(0, Math.Min(data.Length, this.data.Length - at)));
-        return true;
-    }
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        int at = offsetSamples * channels;
-        Array.Copy(this.data, at, data, 0, Math.Max(0, Math.Min(data.Length, this.data.Length - at)));
         return true;
     }
 }

@@ -7,14 +7,9 @@ namespace UnityEngine;
 
 public class Camera : Behaviour
 {
-    public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
-    public int cullingMask = -1;
+    public float fieldOfView = 60f;
     public Color backgroundColor = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
     public RenderTexture targetTexture;
-
-    public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
-    public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
-    public float aspect => pixelWidth / (float)pixelHeight;
 
     /// <summary>Every enabled camera on an active object in the current world's scene.</summary>
     public static Camera[] allCameras
@@ -28,7 +23,6 @@ public class Camera : Behaviour
             return r.ToArray();
         }
     }
-    public static Camera main => Array.Find(allCameras, c => c.CompareTag("MainCamera"));
 
     /// <summary>Draws into the target texture (the screen is not drawn): only the background colour, as the scene is not rendered.</summary>
     public void Render()
@@ -37,11 +31,10 @@ public class Camera : Behaviour
     }
 }
 
-public enum LightType { Spot, Directional, Point }
+public enum LightType { Spot, Point }
 
 public class Light : Behaviour
 {
     public LightType type = LightType.Point;
     public float range = 10f, spotAngle = 30f, intensity = 1f;
-    public Color color = Color.white;
 }

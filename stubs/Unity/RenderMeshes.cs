@@ -16,7 +16,6 @@ public sealed class Mesh : Object
     public Bounds bounds { get; set; }
 
     public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])value.Clone(); }
-    public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])value.Clone(); }
     public Vector2[] uv { get => (Vector2[])(m_UVs[0] ?? new Vector2[0]).Clone(); set => m_UVs[0] = (Vector2[])value.Clone(); }
     public void SetVertices(List<Vector3> inVertices) => m_Vertices = inVertices.ToArray();
     public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
@@ -47,7 +46,6 @@ public sealed class Mesh : Object
         m_SubMeshes[submesh] = (int[])triangles.Clone();
         if (calculateBounds) RecalculateBounds();
     }
-    public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
 
     public void RecalculateBounds()
     {
@@ -89,18 +87,6 @@ public sealed class Mesh : Object
 public sealed class MeshFilter : Component
 {
     [field: SerializeField] public Mesh sharedMesh { get; set; }
-    bool ownsMesh;
-
-    /// <summary>The filter's own copy of its mesh, made on first use, as Unity does.</summary>
-    public Mesh mesh
-    {
-        get
-        {
-            if (!ownsMesh && sharedMesh != null) { sharedMesh = Instantiate(sharedMesh); ownsMesh = true; }
-            return sharedMesh;
-        }
-        set { sharedMesh = value; ownsMesh = true; }
-    }
 }
 
 public class Renderer : Component
@@ -108,7 +94,6 @@ public class Renderer : Component
     public bool enabled = true;
     public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
     [SerializeField] Material[] m_Materials = new Material[0];
-    bool ownsMaterial;
 
     public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
     public Material sharedMaterial
@@ -121,16 +106,6 @@ public class Renderer : Component
             m_Materials = a;
         }
     }
-    /// <summary>The renderer's own copy of its first material, made on first use, as Unity does.</summary>
-    public Material material
-    {
-        get
-        {
-            if (!ownsMaterial && sharedMaterial != null) { sharedMaterial = new Material(sharedMaterial); ownsMaterial = true; }
-            return sharedMaterial;
-        }
-        set { sharedMaterial = value; ownsMaterial = true; }
-    }
 }
 
 public class MeshRenderer : Renderer { }
@@ -139,7 +114,6 @@ public class SkinnedMeshRenderer : Renderer
 {
     public Transform[] bones = new Transform[0];
     public Transform rootBone;
-    public Mesh sharedMesh;
 }
 
 public class Material : Object
@@ -162,18 +136,14 @@ public class Material : Object
         keywords = new(source.keywords);
     }
 
-    public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-    public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+    public Texture mainTexture { get => GetTexture("_MainTex"); }
 
     public void SetColor(string name, Color value) => colors[name] = value;
-    public Color GetColor(string name) => colors.TryGetValue(name, out var v) ? v : default;
     public void SetFloat(string name, float value) => floats[name] = value;
-    public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
     public void SetTexture(string name, Texture value) => textures[name] = value;
     public Texture GetTexture(string name) => textures.TryGetValue(name, out var v) ? v : null;
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
     public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
     protected internal override Object CloneAsset() => new Material(this);
 }

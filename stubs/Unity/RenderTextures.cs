@@ -6,8 +6,8 @@ using System.IO;
 
 namespace UnityEngine;
 
-public enum TextureFormat { ARGB32 = 5, RGB24 = 3, RGBA32 = 4 }
-public enum TextureWrapMode { Repeat, Clamp }
+public enum TextureFormat { RGBA32 = 4 }
+public enum TextureWrapMode { Clamp }
 
 public class Texture : Object
 {
@@ -137,9 +137,5 @@ public class RenderTexture : Texture
 
     internal Color32[] Pixels => pixels ??= new Color32[m_Width * m_Height];
 
-    public bool Create() { _ = Pixels; return true; }
     public void Release() => pixels = null;
-
-    public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
-    public static void ReleaseTemporary(RenderTexture temp) => temp?.Release();
 }

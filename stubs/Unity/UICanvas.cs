@@ -3,7 +3,7 @@
 // host's `screen` report (sorting order, group alpha).
 namespace UnityEngine;
 
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
 public sealed class Canvas : Behaviour
 {
@@ -32,7 +32,6 @@ public sealed class Canvas : Behaviour
             return scaler != null && scaler.enabled && scaler.uiScaleMode == UI.CanvasScaler.ScaleMode.ScaleWithScreenSize
                 ? scaler.ScreenScale() : m_ScaleFactor;
         }
-        set => m_ScaleFactor = value;
     }
 
     // A canvas needs a RectTransform, so adding one turns the object's Transform into one, as in Unity.

@@ -10,7 +10,7 @@ namespace UnityEngine.UI;
 
 public class CanvasScaler : MonoBehaviour
 {
-    public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+    public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
 
     [SerializeField] ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
     [SerializeField] Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
