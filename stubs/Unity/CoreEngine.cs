@@ -12,7 +12,7 @@ public static class Engine
     /// <summary>Called before and after every frame (input stand-ins clear their "this frame" state after it).</summary>
     public static event Action BeforeFrame, AfterFrame;
 
-    static readonly List<(Object obj, float at)> destroyQueue = new();
+    static readonly List<Object> destroyQueue = new();
     static readonly Dictionary<(Type, string), MethodInfo> messages = new();
 
     /// <summary>Runs one frame of every world.</summary>
@@ -24,13 +24,10 @@ public static class Engine
             using (w.Enter()) UpdatePhase(w);
         foreach (var w in World.All.ToArray())
             using (w.Enter()) EndOfFramePhase(w);
+        // What OnDestroy queues in turn goes at the end of this frame too.
         for (int i = 0; i < destroyQueue.Count; i++)
-        {
-            var (o, at) = destroyQueue[i];
-            if (at > Time.time) continue;
-            destroyQueue.RemoveAt(i--);
-            using (o.world.Enter()) DestroyNow(o);
-        }
+            using (destroyQueue[i].world.Enter()) DestroyNow(destroyQueue[i]);
+        destroyQueue.Clear();
         AfterFrame?.Invoke();
     }
 
@@ -81,7 +78,7 @@ public static class Engine
         return true;
     }
 
-    internal static void QueueDestroy(Object o, float at) => destroyQueue.Add((o, at));
+    internal static void QueueDestroy(Object o) => destroyQueue.Add(o);
 
     internal static void DestroyNow(Object o)
     {

@@ -50,30 +50,18 @@ public class Object
         return c;
     }
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, (position, rotation));
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, (position, rotation));
+    public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null);
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null);
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, (position, rotation));
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, (position, rotation));
 
-    static Object Clone(Object original, Transform parent, bool worldStays, (Vector3, Quaternion)? at)
+    static Object Clone(Object original, Transform parent, (Vector3, Quaternion)? at)
     {
         if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-        GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
-        if (srcGo == null) return original.CloneAsset();
-        var go = GameObjectCloner.Clone(srcGo, parent, worldStays, at);
-        if (original is GameObject) return go;
-        // The returned component is the one at the same place in the copy.
-        var src = (Component)original;
-        int idx = srcGo.components.IndexOf(src);
-        return go.components[idx];
+        return original is GameObject go ? GameObjectCloner.Clone(go, parent, at) : original.CloneAsset();
     }
 
-    public static void Destroy(Object obj) => Destroy(obj, 0f);
-    public static void Destroy(Object obj, float t)
-    {
-        if (obj == null) return;
-        Engine.QueueDestroy(obj, Time.time + t);
-    }
+    public static void Destroy(Object obj) { if (obj != null) Engine.QueueDestroy(obj); }
     public static void DestroyImmediate(Object obj) { if (obj != null) Engine.DestroyNow(obj); }
     public static void DontDestroyOnLoad(Object target) { }
 
@@ -155,7 +143,7 @@ public sealed class World
 
 static class GameObjectCloner
 {
-    internal static GameObject Clone(GameObject src, Transform parent, bool worldStays, (Vector3 pos, Quaternion rot)? at)
+    internal static GameObject Clone(GameObject src, Transform parent, (Vector3 pos, Quaternion rot)? at)
     {
         var map = new Dictionary<Object, Object>();
         var pairs = new List<(Component from, Component to)>();
@@ -168,16 +156,7 @@ static class GameObjectCloner
             t.SetParent(parent, false);
             t.SetPositionAndRotation(at.Value.pos, at.Value.rot);
         }
-        else if (parent != null)
-        {
-            if (worldStays)
-            {
-                t.SetParent(null, false);
-                t.SetPositionAndRotation(src.transform.position, src.transform.rotation);
-                t.SetParent(parent, true);
-            }
-            else t.SetParent(parent, false);
-        }
+        else if (parent != null) t.SetParent(parent, false);
         else t.SetPositionAndRotation(src.transform.position, src.transform.rotation);
         foreach (var (_, to) in pairs) if (!(to is Transform)) to.OnComponentAdded();
         root.Activate();
