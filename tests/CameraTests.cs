@@ -23,7 +23,6 @@ public class CameraTests
     static PolaroidPhotoItem Photo => UnityEngine.Object.FindObjectOfType<PolaroidPhotoItem>();
     static Transform Part(Component c, string name) => c.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
     static Color32 Pixel(Texture t, int x, int y) => ((Texture2D)t).GetPixel(x, y);
-    static Texture Face(PolaroidPhotoItem photo) => Part(photo, "CardFace").GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
     static int Count(TestGame game, string text) => game.Log.ToString().Split(text).Length - 1;
 
     static void Near(Color32 want, Color32 got, int tolerance)
@@ -101,7 +100,7 @@ public class CameraTests
         var card = new Texture2D(2, 2);
         Assert.True(card.LoadImage(PhotoStore.Get(photo.photoId)));
         Assert.Equal((528, 642), (card.width, card.height));
-        Near(PhotoCard.Undeveloped, Pixel(Face(photo), 264, 321), 2);
+        Near(PhotoCard.Undeveloped, Pixel(TestGame.Face(photo), 264, 321), 2);
     }
 
     [Fact]
@@ -117,12 +116,12 @@ public class CameraTests
         Assert.Equal(4f, photo.data.developSeconds);
         // A quarter of the develop time is eased to 0.156 of the image.
         Engine.Run((float)(photo.data.developStart + 1.0 - Time.time));
-        Color32 quarter = Pixel(Face(photo), 264, 321);
-        Near(PhotoCard.Paper, Pixel(Face(photo), 264, 60), 0);
+        Color32 quarter = Pixel(TestGame.Face(photo), 264, 321);
+        Near(PhotoCard.Paper, Pixel(TestGame.Face(photo), 264, 60), 0);
         Engine.Run(3.2f);
-        Color32 full = Pixel(Face(photo), 264, 321);
+        Color32 full = Pixel(TestGame.Face(photo), 264, 321);
         Near(Color32.Lerp(PhotoCard.Undeveloped, full, 0.156f), quarter, 8);
-        Near(PhotoCard.Paper, Pixel(Face(photo), 264, 60), 3);
+        Near(PhotoCard.Paper, Pixel(TestGame.Face(photo), 264, 60), 3);
 
         Assert.Equal(StartOfRound.Instance.elevatorTransform, photo.transform.parent);
         Assert.True(photo.isInShipRoom);

@@ -1,7 +1,6 @@
 // Job 6 (view a photo), job 7 (decorate it on the paint screen) and job 8 (hang it on the ship's wall).
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -16,10 +15,7 @@ public class DecorateTests
     static PolaroidPhotoItem ShootAndHoldPhoto(TestGame game)
     {
         game.HoldCamera();
-        GameHost.Click(0);
-        Engine.Run(0.6f);
-        GameHost.Click(0);
-        Engine.Run(2f);
+        TestGame.Shoot(2f);
         GameHost.Play(p => p.DiscardHeldObject());
         GameHost.Grab("PolaroidPhoto");
         Engine.Run(10.5f);
@@ -44,28 +40,14 @@ public class DecorateTests
         GameHost.Keys(new[] { "R" });
     }
 
-    // The screen rectangle of the nth thing that `screen` lists with `what` in its line.
-    static Rect Box(string what, int nth = 0)
-    {
-        var m = Regex.Match(GameHost.Screen().Where(l => l.Contains(what)).ElementAt(nth), @"\((-?\d+), (-?\d+), (\d+)x(\d+)\)");
-        float F(int i) => float.Parse(m.Groups[i].Value);
-        return new Rect(F(1), F(2), F(3), F(4));
-    }
-
-    static void Click(Vector2 at)
-    {
-        GameHost.Mouse(m => m.SetPosition(at));
-        GameHost.Click(0);
-    }
-
-    static void Press(string what, int nth = 0) => Click(Box(what, nth).center);
+    static void Press(string what, int nth = 0) => TestGame.Click(TestGame.Box(what, nth).center);
 
     static void Button(string langKey) => Press("\"" + Lang.Get(langKey) + "\"");
 
     // Card pixel (origin bottom left) to screen point.
     static Vector2 Card(float x, float y)
     {
-        var r = Box("RawImage Card (");
+        var r = TestGame.Box("RawImage Card (");
         return new Vector2(r.x + x / 528f * r.width, r.y + y / 642f * r.height);
     }
 
@@ -81,8 +63,7 @@ public class DecorateTests
     static Color32 Shown(int x, int y) =>
         ((Texture2D)Object.FindObjectsOfType<RawImage>().First(i => i.name == "Card").texture).GetPixel(x, y);
 
-    static Color32 Face(PolaroidPhotoItem photo, int x, int y) =>
-        ((Texture2D)photo.GetComponentsInChildren<MeshRenderer>().First(r => r.name == "CardFace").sharedMaterial.mainTexture).GetPixel(x, y);
+    static Color32 Face(PolaroidPhotoItem photo, int x, int y) => TestGame.Face(photo).GetPixel(x, y);
 
     static string Stored(TestGame game, PolaroidPhotoItem photo, string file) =>
         Path.Combine(game.Folder, "data", "PolaroidCompany", GameNetworkManager.Instance.currentSaveFileName, (photo != null ? photo.photoId + "_" : "") + file);
@@ -128,7 +109,7 @@ public class DecorateTests
         Press(" Swatch (", 7);
         Stroke(Card(100, 300), Card(200, 300));
         Press("StickerBtn");
-        Click(Card(400, 500));
+        TestGame.Click(Card(400, 500));
         GameHost.Keys(new[] { "E" });
         GameHost.Mouse(m => m.AddScroll(1));
         Button("pp_done");

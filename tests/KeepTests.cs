@@ -12,8 +12,7 @@ public class KeepTests
 {
     static PolaroidPhotoItem[] Photos() => Object.FindObjectsOfType<PolaroidPhotoItem>();
 
-    static byte[] Face(PolaroidPhotoItem p) =>
-        ((Texture2D)p.GetComponentsInChildren<MeshRenderer>().First(r => r.name == "CardFace").sharedMaterial.mainTexture).EncodeToPNG();
+    static byte[] Face(PolaroidPhotoItem p) => TestGame.Face(p).EncodeToPNG();
 
     static string SaveDir(string save) => Path.Combine(Application.persistentDataPath, "PolaroidCompany", save);
 
@@ -22,13 +21,7 @@ public class KeepTests
     {
         var game = new TestGame();
         game.HoldCamera();
-        for (int shot = 0; shot < 2; shot++)
-        {
-            GameHost.Click(0);
-            Engine.Run(0.6f);
-            GameHost.Click(0);
-            Engine.Run(2.5f);
-        }
+        for (int shot = 0; shot < 2; shot++) TestGame.Shoot(2.5f);
         var photos = Photos();
         Assert.Equal(2, photos.Length);
         var decorated = photos[0];

@@ -17,10 +17,7 @@ public class PartsTests
         var game = new TestGame(config: "[1. 일반 (General)]\n언어 (Language) = English\n");
         Assert.Contains("* Polaroid Camera", GameHost.Terminal("store"));
         game.HoldCamera();
-        GameHost.Click(0);
-        Engine.Run(1f);
-        GameHost.Click(0);
-        Engine.Run(3f);
+        TestGame.Shoot(3f);
         var scan = GameHost.Play(p => UnityEngine.Object.FindObjectOfType<PolaroidPhotoItem>().GetComponentInChildren<ScanNodeProperties>());
         Assert.Equal("Polaroid Photo", scan.headerText);
         Assert.Equal("A photo you took (worth nothing)", scan.subText);

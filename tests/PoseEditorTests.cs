@@ -1,8 +1,5 @@
 // Job 11 (the End-key pose editor), driven with the keyboard and the mouse as a player would.
-using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -11,14 +8,7 @@ namespace PolaroidCompany.Tests;
 public class PoseEditorTests
 {
     /// <summary>Clicks the middle of the <paramref name="nth"/> text on screen that starts with <paramref name="text"/>.</summary>
-    static void ClickOn(string text, int nth = 0)
-    {
-        var m = GameHost.Screen().Select(l => Regex.Match(l, "^  Text \\S+ \"(.*)\" \\((-?\\d+), (-?\\d+), (\\d+)x(\\d+)\\)"))
-            .Where(x => x.Success && x.Groups[1].Value.StartsWith(text)).ElementAt(nth);
-        float N(int i) => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture);
-        GameHost.Mouse(mouse => mouse.SetPosition(new Vector2(N(2) + N(4) / 2, N(3) + N(5) / 2)));
-        GameHost.Click(0);
-    }
+    static void ClickOn(string text, int nth = 0) => TestGame.Click(TestGame.Box("\"" + text, nth).center);
 
     static void End() => GameHost.Keys(new[] { "End" });
 

@@ -1,7 +1,9 @@
 // Starts the plug-in and a round in a game folder the way the example does, one game at a time.
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -56,5 +58,33 @@ internal sealed class TestGame
         GameHost.Grab("");
         GameHost.Frames(2);
         return GameHost.Play(p => p.currentlyHeldObjectServer as PolaroidCameraItem);
+    }
+
+    /// <summary>Raises the held camera, shoots, and runs the game on for <paramref name="after"/> seconds.</summary>
+    public static void Shoot(float after)
+    {
+        GameHost.Click(0);
+        Engine.Run(0.6f);
+        GameHost.Click(0);
+        Engine.Run(after);
+    }
+
+    /// <summary>What a print's face shows.</summary>
+    public static Texture2D Face(PolaroidPhotoItem photo) =>
+        (Texture2D)photo.GetComponentsInChildren<MeshRenderer>().First(r => r.name == "CardFace").sharedMaterial.mainTexture;
+
+    /// <summary>The screen rectangle of the nth thing that `screen` lists with <paramref name="what"/> in its line.</summary>
+    public static Rect Box(string what, int nth = 0)
+    {
+        var m = Regex.Match(GameHost.Screen().Where(l => l.Contains(what)).ElementAt(nth), @"\((-?\d+), (-?\d+), (\d+)x(\d+)\)");
+        float F(int i) => float.Parse(m.Groups[i].Value);
+        return new Rect(F(1), F(2), F(3), F(4));
+    }
+
+    /// <summary>A left click at a screen point.</summary>
+    public static void Click(Vector2 at)
+    {
+        GameHost.Mouse(m => m.SetPosition(at));
+        GameHost.Click(0);
     }
 }

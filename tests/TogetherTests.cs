@@ -20,17 +20,10 @@ public class TogetherTests
     }
 
     // The played player raises the held camera, shoots, and waits until the print is out on every peer.
-    static void Shoot()
-    {
-        GameHost.Click(0);
-        Engine.Run(0.6f);
-        GameHost.Click(0);
-        Engine.Run(1.8f);
-    }
+    static void Shoot() => TestGame.Shoot(1.8f);
 
     // What the print's face shows.
-    static Color32[] Shown(PolaroidPhotoItem photo) =>
-        ((Texture2D)Array.Find(photo.GetComponentsInChildren<MeshRenderer>(), r => r.name == "CardFace").sharedMaterial.mainTexture).GetPixels32();
+    static Color32[] Shown(PolaroidPhotoItem photo) => TestGame.Face(photo).GetPixels32();
 
     static Color32[] Decode(byte[] image)
     {
