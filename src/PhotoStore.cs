@@ -11,7 +11,8 @@ namespace PolaroidCompany
     // 사진·꾸미기 레이어·벽 장식 위치를 세이브 파일별 폴더에 보관
     internal static class PhotoStore
     {
-        private static readonly Dictionary<int, byte[]> mem = new Dictionary<int, byte[]>();
+        // 세이브가 바뀌면 같은 id라도 다른 사진이라 폴더와 id로 찾는다
+        private static readonly Dictionary<(string dir, int id), byte[]> mem = new Dictionary<(string dir, int id), byte[]>();
         private static readonly Dictionary<int, (Vector3 pos, Quaternion rot)> walls = new Dictionary<int, (Vector3 pos, Quaternion rot)>();
         private static string wallsFor;
         private static bool migrated;
@@ -72,7 +73,7 @@ namespace PolaroidCompany
         public static void Put(int id, byte[] jpg)
         {
             // Memory is updated first, so Get still returns the photo if the disk write fails.
-            mem[id] = jpg;
+            mem[(Dir, id)] = jpg;
             try
             {
                 Directory.CreateDirectory(Dir);
@@ -88,14 +89,14 @@ namespace PolaroidCompany
         {
             // Memory wins over disk. A file read is cached, and null means neither memory nor disk
             // had it.
-            if (mem.TryGetValue(id, out byte[] data)) return data;
+            if (mem.TryGetValue((Dir, id), out byte[] data)) return data;
             try
             {
                 string path = Path.Combine(Dir, id.ToString() + ".jpg");
                 if (File.Exists(path))
                 {
                     data = File.ReadAllBytes(path);
-                    mem[id] = data;
+                    mem[(Dir, id)] = data;
                     return data;
                 }
             }

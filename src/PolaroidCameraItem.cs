@@ -766,7 +766,7 @@ namespace PolaroidCompany
             aimWanted = false; autoLower = false; aim = 0f;
             SetHidden(false); UpdateDouble(false);
             if (fovActive && fovCam != null) fovCam.fieldOfView = baseFov;
-            fovActive = false;
+            fovActive = false; zoomFov = -1f;
             if (overlayOwned) { ViewfinderOverlay.HideNow(); overlayOwned = false; }
         }
 

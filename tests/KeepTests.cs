@@ -105,6 +105,20 @@ public class KeepTests
     }
 
     [Fact]
+    public void AnotherSaveLoadedLaterGetsItsOwnPhotoWithTheSameId()
+    {
+        new TestGame();
+        PhotoStore.Put(1, new byte[] { 1 });
+        Assert.Equal(new byte[] { 1 }, PhotoStore.Get(1));
+        GameNetworkManager.Instance.currentSaveFileName = "LCSaveFile2";
+        Directory.CreateDirectory(SaveDir("LCSaveFile2"));
+        File.WriteAllBytes(Path.Combine(SaveDir("LCSaveFile2"), "1.jpg"), new byte[] { 2 });
+        Assert.Equal(new byte[] { 2 }, PhotoStore.Get(1));
+        GameNetworkManager.Instance.currentSaveFileName = "LCSaveFile3";
+        Assert.Null(PhotoStore.Get(1));
+    }
+
+    [Fact]
     public void OldConfigFolderPhotosMoveAndAFileAlreadyThereIsKept()
     {
         string folder = Path.Combine(Path.GetTempPath(), "polaroid-test-" + System.Guid.NewGuid().ToString("N"));
