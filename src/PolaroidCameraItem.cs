@@ -249,7 +249,7 @@ namespace PolaroidCompany
         // ------------------------------------------------------------------
         public override void Update()
         {
-            // ① 바닐라 Update 는 절대 건너뛰지 않는다. 오류가 나도 한 번만 기록하고 계속한다.
+            // 바닐라 Update 는 절대 건너뛰지 않는다. 오류가 나도 한 번만 기록하고 계속한다.
             try { base.Update(); }
             catch (Exception e)
             {
@@ -265,7 +265,7 @@ namespace PolaroidCompany
 
             if (visual == null) CacheParts();
 
-            // ② 손 anchor 오프셋 — 오브젝트에 박혀 있지 않고, 여기서 매 프레임 강제한다.
+            // 손 anchor 오프셋 — 오브젝트에 박혀 있지 않고, 여기서 매 프레임 강제한다.
             if (itemProperties != null)
             {
                 // These values are written every frame so that config changes take effect while
@@ -274,7 +274,7 @@ namespace PolaroidCompany
                 itemProperties.rotationOffset = Cfg.V(Cfg.HoldRot);
             }
 
-            // ③ 모델 크기 강제 (originalScale 도 함께 맞춘다)
+            // 모델 크기 강제 (originalScale 도 함께 맞춘다)
             float s = Mathf.Clamp(Cfg.ModelScale.Value, 0.3f, 5f);
             // Scale is assumed uniform, so only x is compared. originalScale is kept equal so that
             // base item code scaling back to originalScale keeps the configured size.
@@ -295,9 +295,9 @@ namespace PolaroidCompany
 
                 if (aimWanted && halt) SetAim(false, true);
 
-                // [B] 마우스 폴링 — 좌클릭 들기/찰칵, 우클릭 내리기.
-                //     커서가 잠겨 있을 때만(시점 조작 중에만) 반응하고,
-                //     메뉴/터미널이 떠 있으면 마우스를 넘기지 않는다.
+                // 마우스 폴링 — 좌클릭 들기/찰칵, 우클릭 내리기.
+                // 커서가 잠겨 있을 때만(시점 조작 중에만) 반응하고,
+                // 메뉴/터미널이 떠 있으면 마우스를 넘기지 않는다.
                 bool cursorFree = Cursor.lockState != CursorLockMode.Locked;
                 if (!halt && !cursorFree && !PoseEditor.IsOpen && Mouse.current != null)
                 {
@@ -375,8 +375,6 @@ namespace PolaroidCompany
 
         private void AnimateShot()
         {
-            const float ejectDone = EjectDone;
-
             float t = Time.time - shotTime;
 
             // --- shutter button press, click, glow ---
@@ -430,7 +428,7 @@ namespace PolaroidCompany
                             + 0.012f * Mathf.Sin(e * Mathf.PI * 14f) * (1f - e);
                 // This uses the same 1.65 s as CaptureAndSend's wait, so the networked print
                 // appears as the animated one snaps back.
-                if (t > ejectDone) pop = 0f;   // removed after the 1.65s eject
+                if (t > EjectDone) pop = 0f;   // removed after the 1.65s eject
                 photo.localPosition = photoRest + Vector3.forward * 0.09f * Mathf.Clamp(pop, 0f, 1.02f);
             }
         }
@@ -521,10 +519,7 @@ namespace PolaroidCompany
         {
             var p = playerHeldBy;
             var gp = p.gameplayCamera.transform;
-            // H is the held pose and E the eye pose. V[0] and V[1] are the item offset and
-            // rotation, V[2]–V[5] the right and left hand targets and twists, V[6] and V[7] the
-            // elbow hints, V[8] and V[9] the shoulder twists, and F[0] and F[1] the chest and head
-            // lean.
+            // H is the held pose and E the eye pose.
             var H = fp ? Pose.FpHold : Pose.TpHold;
             var E = fp ? Pose.FpEye : Pose.TpEye;
 
@@ -532,14 +527,14 @@ namespace PolaroidCompany
             if (!fp && moveItem && rig != null)
             {
                 var axis = p.transform.right;
-                float leanChest = Mathf.Lerp(H.F[0], E.F[0], e);
-                float leanHead = Mathf.Lerp(H.F[1], E.F[1], e);
+                float leanChest = Mathf.Lerp(H.F[Pose.Spine], E.F[Pose.Spine], e);
+                float leanHead = Mathf.Lerp(H.F[Pose.Head], E.F[Pose.Head], e);
                 if (rig.chest != null && Mathf.Abs(leanChest) > 0.01f) rig.chest.rotation = Quaternion.AngleAxis(leanChest, axis) * rig.chest.rotation;
                 if (rig.head != null && Mathf.Abs(leanHead) > 0.01f) rig.head.rotation = Quaternion.AngleAxis(leanHead, axis) * rig.head.rotation;
             }
 
-            var cin = gp.position;
-            var cir = gp.rotation;
+            var camPos = gp.position;
+            var camRot = gp.rotation;
 
             Vector3 baseP; Quaternion baseR;
             if (fp)
@@ -557,16 +552,16 @@ namespace PolaroidCompany
                 baseP = (rig != null && rig.chest != null) ? rig.chest.position : p.transform.position + Vector3.up * 1.6f;
             }
 
-            var hr = baseR * Quaternion.Euler(H.V[1]);
-            var er = cir * Quaternion.Euler(E.V[1]);
+            var hr = baseR * Quaternion.Euler(H.V[Pose.CamRot]);
+            var er = camRot * Quaternion.Euler(E.V[Pose.CamRot]);
             // Subtracting the rotated local offset places the model's centre, not its pivot, at
             // the hold point. The eye pose does the same for the viewfinder, which sits 0.098 up
             // and 0.065 back at scale 1.
-            var hp = baseP + baseR * H.V[0] - hr * (CenterLocal * s);
-            var ep = cin + cir * E.V[0] - er * (ViewfinderLocal * s);
+            var hp = baseP + baseR * H.V[Pose.CamPos] - hr * (CenterLocal * s);
+            var ep = camPos + camRot * E.V[Pose.CamPos] - er * (ViewfinderLocal * s);
 
             // ---- final item pose ---------------------------------
-            var path = Quaternion.Slerp(baseR, cir, e);
+            var path = Quaternion.Slerp(baseR, camRot, e);
             // sin(eπ) is zero at both ends and reaches ArcHeight at e = 0.5, so the camera lifts
             // along an arc on its way to the eye.
             var ip = Vector3.Lerp(hp, ep, e) + path * Vector3.up * (Cfg.ArcHeight.Value * Mathf.Sin(e * Mathf.PI));
@@ -579,20 +574,20 @@ namespace PolaroidCompany
             // Without a valid rig the item is still posed, but the arms are left alone.
             if (rig == null || !rig.Valid) return;
 
-            Twist(rig.shoulderR, path, Vector3.Lerp(H.V[8], E.V[8], e));
-            Twist(rig.shoulderL, path, Vector3.Lerp(H.V[9], E.V[9], e));
+            Twist(rig.shoulderR, path, Vector3.Lerp(H.V[Pose.ShoulderR], E.V[Pose.ShoulderR], e));
+            Twist(rig.shoulderL, path, Vector3.Lerp(H.V[Pose.ShoulderL], E.V[Pose.ShoulderL], e));
 
-            var tr = ip + ir * (Vector3.Lerp(H.V[2], E.V[2], e) * s);
-            var tl = ip + ir * (Vector3.Lerp(H.V[4], E.V[4], e) * s);
-            var hr2 = rig.upperR.position + path * Vector3.Lerp(H.V[6], E.V[6], e);
-            var hl2 = rig.upperL.position + path * Vector3.Lerp(H.V[7], E.V[7], e);
+            var tr = ip + ir * (Vector3.Lerp(H.V[Pose.RHandPos], E.V[Pose.RHandPos], e) * s);
+            var tl = ip + ir * (Vector3.Lerp(H.V[Pose.LHandPos], E.V[Pose.LHandPos], e) * s);
+            var elbowHintR = rig.upperR.position + path * Vector3.Lerp(H.V[Pose.ElbowR], E.V[Pose.ElbowR], e);
+            var elbowHintL = rig.upperL.position + path * Vector3.Lerp(H.V[Pose.ElbowL], E.V[Pose.ElbowL], e);
 
-            TwoBoneIK.Solve(rig.upperR, rig.lowerR, rig.handR, tr, null, hr2, 1f);
-            TwoBoneIK.Solve(rig.upperL, rig.lowerL, rig.handL, tl, null, hl2, 1f);
+            TwoBoneIK.Solve(rig.upperR, rig.lowerR, rig.handR, tr, null, elbowHintR, 1f);
+            TwoBoneIK.Solve(rig.upperL, rig.lowerL, rig.handL, tl, null, elbowHintL, 1f);
 
             // Hand twists come after IK so that they rotate the solved hands.
-            Twist(rig.handR, path, Vector3.Lerp(H.V[3], E.V[3], e));
-            Twist(rig.handL, path, Vector3.Lerp(H.V[5], E.V[5], e));
+            Twist(rig.handR, path, Vector3.Lerp(H.V[Pose.RHandRot], E.V[Pose.RHandRot], e));
+            Twist(rig.handL, path, Vector3.Lerp(H.V[Pose.LHandRot], E.V[Pose.LHandRot], e));
         }
 
         private void UpdateDouble(bool on)
