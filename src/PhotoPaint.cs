@@ -131,7 +131,7 @@ namespace PolaroidCompany
         /// 포인터 락을 풀어 두면 화살표가 다시 생길 수 있다.
         /// 그래서 화면이 다시 그려진 직후(WaitForEndOfFrame)마다 숨긴다.
         /// </summary>
-        System.Collections.IEnumerator KeepArrowHidden()
+        IEnumerator KeepArrowHidden()
         {
             var eof = new WaitForEndOfFrame();
             while (open) { yield return eof; if (open) Cursor.visible = false; }
@@ -149,15 +149,15 @@ namespace PolaroidCompany
             if (lockIt)
             {
                 disabledMaps.Clear();
-                // ① 설정에서 쓰는 PlayerInput의 현재 키 설정 맵(시점·이동 포함)을 끈다
+                // 설정에서 쓰는 PlayerInput의 현재 키 설정 맵(시점·이동 포함)을 끈다
                 try
                 {
                     PlayerInput pi = IngamePlayerSettings.Instance != null ? IngamePlayerSettings.Instance.playerInput : null;
                     if (pi != null && pi.actions != null) DisableAll(pi.actions);
                 }
                 catch (Exception e) { Plugin.Log.LogWarning("입력 잠금 실패(설정 입력): " + e.Message); }
-                // ② 게임의 실제 조작 입력(localPlayerController.playerActions.asset)도 끈다.
-                //    게임 입력만 맵 단위로 멈추고 버튼은 그대로 둔다.
+                // 게임의 실제 조작 입력(localPlayerController.playerActions.asset)도 끈다.
+                // 게임 입력만 맵 단위로 멈추고 버튼은 그대로 둔다.
                 try
                 {
                     PlayerControllerB local = Local;
@@ -369,9 +369,8 @@ namespace PolaroidCompany
             for (int i = stickers.Count - 1; i >= 0; i--)
             {
                 var s = stickers[i];
-                // The hit radius is half the view size: 55 card pixels at scale 1. The 110 must
-                // match UpdateStickerViews.
-                if (Vector2.Distance(c, new Vector2(s.x, s.y)) < 110f * s.scale * 0.5f) return i;
+                // The hit radius is half the view size: 55 card pixels at scale 1.
+                if (Vector2.Distance(c, new Vector2(s.x, s.y)) < StickerLib.BaseSize * s.scale * 0.5f) return i;
             }
             return -1;
         }
@@ -406,33 +405,33 @@ namespace PolaroidCompany
 
         void Line(Vector2 a, Vector2 b)
         {
-            float D = Sizes[sizeIdx];
+            float radius = Sizes[sizeIdx];
             float dist = Vector2.Distance(a, b);
             // Stamps are spaced at most 0.4 × radius apart, and never closer than 1 pixel. For
             // example, at radius 7 the spacing is 2.8, so a 20-pixel move gives ceil(7.14) = 8
             // stamps. Stamping starts at i = 1 because point a was already stamped on the press or
             // on the previous frame.
-            int steps = Mathf.Max(1, Mathf.CeilToInt(dist / Mathf.Max(1f, D * 0.4f)));
+            int steps = Mathf.Max(1, Mathf.CeilToInt(dist / Mathf.Max(1f, radius * 0.4f)));
             for (int i = 1; i <= steps; i++) Stamp(Vector2.Lerp(a, b, (float)i / steps));
         }
 
         void Stamp(Vector2 c)
         {
-            int D = Sizes[sizeIdx] + (mode == Mode.Eraser ? 4 : 0); // 지우개는 조금 크다
+            int radius = Sizes[sizeIdx] + (mode == Mode.Eraser ? 4 : 0); // 지우개는 조금 크다
             // The bounding box is clamped to the texture. Strokes that leave the card, where
             // ToCard returns false but still yields a coordinate, are therefore clipped here
             // rather than rejected.
-            int minX = Mathf.Max(0, (int)c.x - D - 1), maxX = Mathf.Min(528 - 1, (int)c.x + D + 1);
-            int minY = Mathf.Max(0, (int)c.y - D - 1), maxY = Mathf.Min(642 - 1, (int)c.y + D + 1);
+            int minX = Mathf.Max(0, (int)c.x - radius - 1), maxX = Mathf.Min(528 - 1, (int)c.x + radius + 1);
+            int minY = Mathf.Max(0, (int)c.y - radius - 1), maxY = Mathf.Min(642 - 1, (int)c.y + radius + 1);
             var pen = Palette[colorIdx];
             for (int y = minY; y <= maxY; y++)
             {
                 for (int x = minX; x <= maxX; x++)
                 {
                     float d = Mathf.Sqrt((x + 0.5f - c.x) * (x + 0.5f - c.x) + (y + 0.5f - c.y) * (y + 0.5f - c.y));
-                    // Coverage is 1 inside radius D − 0.5 and falls to 0 at D + 0.5, which gives a
+                    // Coverage is 1 inside radius − 0.5 and falls to 0 at radius + 0.5, which gives a
                     // one-pixel soft edge.
-                    float cover = Mathf.Clamp01(D + 0.5f - d);
+                    float cover = Mathf.Clamp01(radius + 0.5f - d);
                     if (cover <= 0f) continue;
                     int i = y * 528 + x;
                     Color32 o = overlay[i];
@@ -536,8 +535,8 @@ namespace PolaroidCompany
                 var s = stickers[i];
                 var rt = stickerViews[i].rectTransform;
                 rt.anchoredPosition = new Vector2(s.x * ppp, s.y * ppp);
-                // At scale 1 the view is 110 card pixels across.
-                rt.sizeDelta = Vector2.one * 110f * s.scale * ppp;
+                // At scale 1 the view is BaseSize card pixels across.
+                rt.sizeDelta = Vector2.one * StickerLib.BaseSize * s.scale * ppp;
                 rt.localRotation = Quaternion.Euler(0, 0, s.rot);
             }
             bool hasSel = selected >= 0 && selected < stickers.Count;
@@ -548,7 +547,7 @@ namespace PolaroidCompany
                 selRt.anchoredPosition = new Vector2(s.x * ppp, s.y * ppp);
                 // The selection ring is 14 UI units wider than the sticker and is kept as the last
                 // child so it draws above all stickers.
-                selRt.sizeDelta = Vector2.one * (110f * s.scale * ppp + 14);
+                selRt.sizeDelta = Vector2.one * (StickerLib.BaseSize * s.scale * ppp + 14);
                 selRt.SetAsLastSibling();
             }
         }
@@ -563,10 +562,10 @@ namespace PolaroidCompany
             if (drawRing)
             {
                 float ppp = cardRt.rect.width / 528f;
-                int D = Sizes[sizeIdx] + (mode == Mode.Eraser ? 4 : 0);
+                int radius = Sizes[sizeIdx] + (mode == Mode.Eraser ? 4 : 0);
                 // The ring diameter is 2 × radius in card pixels converted to UI units, plus 4,
                 // and never below 10.
-                ringRt.sizeDelta = Vector2.one * Mathf.Max(10f, D * 2f * ppp + 4f);
+                ringRt.sizeDelta = Vector2.one * Mathf.Max(10f, radius * 2f * ppp + 4f);
                 ringImg.color = mode == Mode.Eraser ? Color.white : (Color)Palette[colorIdx];
             }
             // The cursor is moved to the end last so it draws above the ring and everything else.
@@ -665,9 +664,9 @@ namespace PolaroidCompany
                 var btn = Rect("StickerBtn", panel, new Vector2(x, y), new Vector2(72, 72));
                 var img = Img(btn, BtnBg);
                 var pic = Rect("Pic", btn, Vector2.zero, new Vector2(60, 60));
-                var pic_i = pic.gameObject.AddComponent<RawImage>();
-                pic_i.texture = StickerLib.Tex[i];
-                pic_i.raycastTarget = false;
+                var picImg = pic.gameObject.AddComponent<RawImage>();
+                picImg.texture = StickerLib.Tex[i];
+                picImg.raycastTarget = false;
                 buttons.Add((btn, () => { mode = Mode.Sticker; pendingSticker = idx; selected = -1; }, img, () => pendingSticker == idx));
             }
 
