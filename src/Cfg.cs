@@ -139,9 +139,9 @@ namespace PolaroidCompany
             if (p.Length != 3) return Vector3.zero;
             // A part that fails to parse becomes 0 because TryParse zeroes its out value, so
             // "1,a,3" gives (1,0,3).
-            float.TryParse(p[0].Trim(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out float x);
-            float.TryParse(p[1].Trim(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out float y);
-            float.TryParse(p[2].Trim(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out float z);
+            float.TryParse(p[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float x);
+            float.TryParse(p[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float y);
+            float.TryParse(p[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float z);
             return new Vector3(x, y, z);
         }
     }

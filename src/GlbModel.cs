@@ -107,7 +107,7 @@ namespace PolaroidCompany
                     var attr = MiniJson.O(MiniJson.Get(pr, "attributes"));
                     // Indices are offset by the vertices already added. If the first primitive has
                     // 24 vertices, index 0 of the second becomes 24.
-                    int Base = V.Count;
+                    int baseVertex = V.Count;
                     // Each primitive must provide POSITION, NORMAL and indices, because all three
                     // are read unconditionally.
                     float[] pos = ReadFloats(MiniJson.I(MiniJson.Get(attr, "POSITION")));
@@ -130,7 +130,7 @@ namespace PolaroidCompany
                     // three.
                     for (int i = 0; i < tri.Length; i += 3)
                     {
-                        swapped[i] = tri[i] + Base; swapped[i + 1] = tri[i + 2] + Base; swapped[i + 2] = tri[i + 1] + Base;
+                        swapped[i] = tri[i] + baseVertex; swapped[i + 1] = tri[i + 2] + baseVertex; swapped[i + 2] = tri[i + 1] + baseVertex;
                     }
                     subs.Add(swapped);
                     int matIdx = MiniJson.Get(pr, "material") != null ? MiniJson.I(MiniJson.Get(pr, "material")) : -1;

@@ -74,7 +74,7 @@ namespace PolaroidCompany {
                 var prop = typeof(ConfigFile).GetProperty("OrphanedEntries",
                     System.Reflection.BindingFlags.NonPublic |
                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
-                var orphan = prop != null ? prop.GetValue(Config) as System.Collections.IDictionary : null;
+                var orphan = prop != null ? prop.GetValue(Config) as IDictionary : null;
                 if (orphan != null && orphan.Count > 0) {
                     Log.LogInfo("예전 설정 항목 " + orphan.Count + "개 정리");
                     orphan.Clear();

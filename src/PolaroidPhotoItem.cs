@@ -444,8 +444,8 @@ namespace PolaroidCompany
             // Applied locally without writing PhotoStore. The store is written only when save is
             // true.
             SetWall(true, lp, lr, false);
-            PlayerControllerB holder = playerHeldBy;       // 손에서 내려놓음
-            try { holder.DiscardHeldObject(false, null, default(Vector3), true); }
+            // 손에서 내려놓음
+            try { playerHeldBy.DiscardHeldObject(false, null, default(Vector3), true); }
             catch (Exception e) { Plugin.Log.LogWarning("사진 내려놓기 실패: " + e.Message); }
             Plugin.Log.LogInfo("[사진] 벽에 붙임 " + photoId);
         }

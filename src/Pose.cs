@@ -87,22 +87,21 @@ internal class Pose
             Vector3.zero, Vector3.zero}, new float[]{ 4.8f, 0f });
 
         All = new[] { FpHold, FpEye, TpHold, TpEye };
-        foreach (Pose d in All) d.BindEntries(c);
+        foreach (Pose p in All) p.BindEntries(c);
     }
 
     private void BindEntries(ConfigFile c)
     {
-        string sec = section;
         for (int i = 0; i < V.Length; i++)
         {
-            eV[i] = c.Bind(sec, VecNames[i], Fmt(defV[i]), "End 키 편집기에서 바꿀 수 있어요 / Editable with the End-key editor");
+            eV[i] = c.Bind(section, VecNames[i], Fmt(defV[i]), "End 키 편집기에서 바꿀 수 있어요 / Editable with the End-key editor");
             V[i] = Parse(eV[i].Value, defV[i]);
         }
         if (ThirdPerson)
         {
             for (int i = 0; i < F.Length; i++)
             {
-                eF[i] = c.Bind(sec, FloatNames[i], defF[i], "End 키 편집기에서 바꿀 수 있어요 / Editable with the End-key editor");
+                eF[i] = c.Bind(section, FloatNames[i], defF[i], "End 키 편집기에서 바꿀 수 있어요 / Editable with the End-key editor");
                 F[i] = eF[i].Value;
             }
         }
